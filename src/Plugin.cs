@@ -183,12 +183,12 @@ public sealed class Plugin : BaseUnityPlugin
         [HarmonyPriority(Priority.Last)]
         private static void Postfix(PlanetTransport __instance, StationComponent __result)
         {
-            // Collectors are skipped; vein collectors map to VeinMiners, other stellar stations to
-            // StellarStations, and the rest to ILS.
+            // Collectors are skipped; vein collectors map to AdvancedMiners, other stellar stations
+            // to ILS, and the rest to PLS.
             if (instance == null || __result == null || __result.isCollector) { return; }
             instance.NewFacility(__instance.factory,
-                __result.isVeinCollector ? Facility.VeinMiners :
-                __result.isStellar ? Facility.StellarStations : Facility.ILS,
+                __result.isVeinCollector ? Facility.AdvancedMiners :
+                __result.isStellar ? Facility.ILS : Facility.PLS,
                 __result.id, __result);
         }
     }
