@@ -1,8 +1,8 @@
 /*
  * The start: does the host's part for Logistics Architect. It builds a game world through the
- * game stand-in, loads UXAssist and then the plug-in as BepInEx would, and runs frames (the
- * game's VFInput.UpdateGameStates, then the engine's frame step) from commands on standard input,
- * one a line, until "quit" or the end of input. README lists the commands.
+ * game stand-in, loads UXAssist and then the plug-in as BepInEx would, and runs engine frames
+ * (in each, the game's VFInput.UpdateGameStates before the plug-in's Update) from commands on
+ * standard input, one a line, until "quit" or the end of input. README lists the commands.
  */
 using System;
 using System.Collections.Generic;
