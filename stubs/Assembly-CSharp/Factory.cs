@@ -104,7 +104,6 @@ public enum ELogisticStorage { None, Supply, Demand }
 
 public struct StationStore
 {
-    public int itemId;
     public ELogisticStorage remoteLogic;
 }
 

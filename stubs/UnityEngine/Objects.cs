@@ -131,7 +131,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
 
         internal virtual Component Copy() { return (Component)MemberwiseClone(); }
     }
