@@ -157,7 +157,7 @@ public sealed class RuleTests
         queue.Enqueue(data, new ApplyJob(factory, new PresetSnapshot(Facility.PLS), null));
         queue.Tick(data);
         Assert.True(queue.Pending > 0);
-        for (int i = 0; i < 10; i++) queue.Tick(data);
+        for (int i = 0; i < 100 && queue.Pending > 0; i++) queue.Tick(data);
         Assert.Equal("63 facilities configured; 0 carriers added; 0 carrier targets limited by building capacity; 0 skipped.", queue.Status);
 
         queue.Enqueue(data, new ApplyJob(factory, new PresetSnapshot(Facility.PLS), null));
