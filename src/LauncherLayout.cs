@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace QuavaVex.LogisticsArchitect;
 
-internal static class LauncherLayout
+internal static partial class LauncherLayout
 {
     // The two native buttons are stacked and inverse-scaled together. Centre the
     // extra HUD button above both rather than as a third child of their grid.

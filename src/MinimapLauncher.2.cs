@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace QuavaVex.LogisticsArchitect
 {
     // Launcher geometric calculator
-    internal static class LauncherLayout
+    internal static partial class LauncherLayout
     {
         // Stack toward center
         public static Vector2 Next(Vector2 previous, Vector2 last, float fallbackGap)
