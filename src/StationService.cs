@@ -73,7 +73,7 @@ namespace QuavaVex.LogisticsArchitect
             if (preset.Has("Piler")) station.pilerCount = (int)preset.Get("Piler");
             if (preset.Has("Drones"))
                 station.idleDroneCount += Fill((int)preset.Get("Drones"), station.idleDroneCount, station.workDroneCount, DroneCapacity(factory, station), 5001, inventory, result);
-            if (preset.Has("AutoReplenishDrones")) station.droneAutoReplenish = !(preset.Get("AutoReplenishDrones") == 0.0);
+            if (preset.Has("AutoReplenishDrones")) station.droneAutoReplenish = preset.Get("AutoReplenishDrones") != 0.0;
             if (station.isStellar)
             {
                 if (preset.Has("VesselRange") || preset.Has("UnlimitedVesselRange"))
@@ -82,9 +82,9 @@ namespace QuavaVex.LogisticsArchitect
                 if (preset.Has("VesselLoad")) station.deliveryShips = (int)preset.Get("VesselLoad");
                 if (preset.Has("Vessels"))
                     station.idleShipCount += Fill((int)preset.Get("Vessels"), station.idleShipCount, station.workShipCount, ShipCapacity(factory, station), 5002, inventory, result);
-                if (preset.Has("AutoReplenishVessels")) station.shipAutoReplenish = !(preset.Get("AutoReplenishVessels") == 0.0);
-                if (preset.Has("IncludeCollectors")) station.includeOrbitCollector = !(preset.Get("IncludeCollectors") == 0.0);
-                if (preset.Has("RequireWarpers")) station.warperNecessary = !(preset.Get("RequireWarpers") == 0.0);
+                if (preset.Has("AutoReplenishVessels")) station.shipAutoReplenish = preset.Get("AutoReplenishVessels") != 0.0;
+                if (preset.Has("IncludeCollectors")) station.includeOrbitCollector = preset.Get("IncludeCollectors") != 0.0;
+                if (preset.Has("RequireWarpers")) station.warperNecessary = preset.Get("RequireWarpers") != 0.0;
                 if (preset.Has("RemoteStorage") && preset.Get("RemoteStorage") != 0.0 && station.storage != null)
                     for (int i = 0; i < station.storage.Length; i++) station.storage[i].remoteLogic = ELogisticStorage.None;
             }
@@ -108,7 +108,7 @@ namespace QuavaVex.LogisticsArchitect
                 int capacity = d == null || dispenser.workCourierDatas == null || dispenser.orders == null ? 0 : Capacity(d.dispenserMaxCourierCount, dispenser.workCourierDatas.Length, dispenser.orders.Length, int.MaxValue);
                 dispenser.idleCourierCount += Fill((int)preset.Get("Bots"), dispenser.idleCourierCount, dispenser.workCourierCount, capacity, 5003, inventory, result);
             }
-            if (preset.Has("AutoReplenishBots")) dispenser.courierAutoReplenish = !(preset.Get("AutoReplenishBots") == 0.0);
+            if (preset.Has("AutoReplenishBots")) dispenser.courierAutoReplenish = preset.Get("AutoReplenishBots") != 0.0;
             result.Changed++;
         }
         public static void BattleBase(PlanetFactory factory, BattleBaseComponent battleBase, PresetSnapshot preset, ApplyResult result)
