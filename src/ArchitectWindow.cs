@@ -191,9 +191,8 @@ namespace QuavaVex.LogisticsArchitect
                 GUI.matrix = Matrix4x4.Scale(new Vector3(s, s, 1));
                 // Keep the complete scaled UI in ordinary alpha for readable
                 // controls and slider rails.
-                var ldr = Color.white;
-                GUI.backgroundColor = ldr;
-                GUI.color = ldr;
+                GUI.backgroundColor = Color.white;
+                GUI.color = Color.white;
                 GUI.depth = -10000;
                 rect.x = Mathf.Clamp(rect.x, 0, Mathf.Max(0, Screen.width / s - rect.width));
                 rect.y = Mathf.Clamp(rect.y, 0, Mathf.Max(0, Screen.height / s - rect.height));
