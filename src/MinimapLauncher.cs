@@ -97,9 +97,9 @@ internal sealed class MinimapLauncher : IDisposable
         // Doubling the centre-to-top distance gives the production button's full height in parent
         // units, passed as the native height; the launcher's own height uses its just-set local
         // scale.
-        float buttonHeight = Mathf.Abs(topPoint.y - productionPoint.y) * 2f;
+        float nativeHeight = Mathf.Abs(topPoint.y - productionPoint.y) * 2f;
         rect.position = parent.TransformPoint(
-            LauncherLayout.Position(mechaPoint, productionPoint, buttonHeight,
+            LauncherLayout.Position(mechaPoint, productionPoint, nativeHeight,
                 rect.rect.height * rect.localScale.y));
         // The launcher shows and hides with the mecha button.
         root.SetActive(menu.button2.gameObject.activeInHierarchy);
