@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace QuavaVex.LogisticsArchitect;
 
-[BepInPlugin("QuavaVex.LogisticsArchitect", "Logistics Architect", "0.1.9")]
+[BepInPlugin(Guid, "Logistics Architect", "0.1.9")]
 [BepInDependency("org.soardev.uxassist", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
