@@ -1,5 +1,5 @@
 /*
- * One test a job of shared/jobs.md, through the plug-in as the host joins it: loaded through the
+ * One test for each thing the plug-in does, run as the host joins it: loaded through the
  * BepInEx stand-in, frames stepped, the window pressed through the IMGUI stand-in, facilities
  * built through the game's own methods.
  */
@@ -23,7 +23,7 @@ public sealed class JobTests
         Assert.All(Host.Controls.Where(c => c.Caption == "Apply" || c.Caption == "Apply All"), c => Assert.False(c.Enabled));
 
     [Fact]
-    public void J1_LoadBindsEveryPresetAndRevertsBadSavedValues()
+    public void LoadBindsEveryPresetAndRevertsBadSavedValues()
     {
         using var game = new Game();
         Assert.True(Patched());
@@ -44,7 +44,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J2_LauncherClonesTheMechaButtonAndTogglesOncePerClick()
+    public void LauncherClonesTheMechaButtonAndTogglesOncePerClick()
     {
         using var game = new Game();
         game.Frames();
@@ -76,7 +76,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J3_WindowEditsPresetsAndRangesAndRejectsBadInput()
+    public void WindowEditsPresetsAndRangesAndRejectsBadInput()
     {
         using var game = new Game();
         game.Open();
@@ -126,7 +126,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J4_ApplyAllConfiguresTheKindOnTheLocalPlanetOnly()
+    public void ApplyAllConfiguresTheKindOnTheLocalPlanetOnly()
     {
         using var game = new Game(2103, 2104);
         game.Open();
@@ -148,7 +148,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J5_ApplyOneSettingCarriesTheUnlimitedFlag()
+    public void ApplyOneSettingCarriesTheUnlimitedFlag()
     {
         using var game = new Game(2104);
         game.Open();
@@ -168,7 +168,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J6_NewBuildingsGetTheFirstPresetOfTheirKind()
+    public void NewBuildingsGetTheFirstPresetOfTheirKind()
     {
         using var game = new Game();
         game.Frames();
@@ -188,7 +188,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J7_EditsAreSavedOnceAfterTheyStopAndOnUnload()
+    public void EditsAreSavedOnceAfterTheyStopAndOnUnload()
     {
         using var game = new Game();
         game.Open();
@@ -214,7 +214,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J8_AnApplyRefreshesTheOpenPanel()
+    public void AnApplyRefreshesTheOpenPanel()
     {
         using var game = new Game(2104);
         game.Open();
@@ -230,7 +230,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J9_TheWindowAndLauncherKeepGameInputOut()
+    public void TheWindowAndLauncherKeepGameInputOut()
     {
         using var game = new Game();
         game.Open();
@@ -253,7 +253,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J10_StandsAsideForUXAssistWhenDisabledOrWithoutAPlanet()
+    public void StandsAsideForUXAssistWhenDisabledOrWithoutAPlanet()
     {
         using var game = new Game();
         game.Unload();
@@ -282,7 +282,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J11_UnloadSavesUnpatchesAndDestroysWhatItMade()
+    public void UnloadSavesUnpatchesAndDestroysWhatItMade()
     {
         using var game = new Game();
         game.Open();
