@@ -31,9 +31,9 @@ internal static class OpenPanels
 
     public static void Refresh()
     {
-        UIRoot roots = UIRoot.instance;
-        if (roots == null || roots.uiGame == null) { return; }
-        UIGame game = roots.uiGame;
+        UIRoot root = UIRoot.instance;
+        if (root == null || root.uiGame == null) { return; }
+        UIGame game = root.uiGame;
         // Refresh only an open selected-building panel.
         if (game.stationWindow != null && game.stationWindow.active)
         {

@@ -79,8 +79,8 @@ public sealed class Plugin : BaseUnityPlugin
         // Outside a real game, meaning no GameMain or the menu demo, the clone is torn down.
         if (launcher != null && GameMain.instance != null && !GameMain.instance.isMenuDemo)
         {
-            UIRoot roots = UIRoot.instance;
-            UIGame game = roots == null ? null : roots.uiGame;
+            UIRoot root = UIRoot.instance;
+            UIGame game = root == null ? null : root.uiGame;
             launcher.Update(game == null ? null : game.gameMenu, game == null ? null : game.lowGroup);
         }
         else if (launcher != null) { launcher.Dispose(); }
